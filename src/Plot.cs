@@ -12,6 +12,8 @@ namespace WelmeDor.Core
         public string Hex { get { return "#" + R.ToString("X2") + G.ToString("X2") + B.ToString("X2"); } }
     }
 
+    public enum PrimKind { Region, Fill, Line, Text }
+
     /// <summary>Един примитив на плана.</summary>
     public sealed class Prim
     {

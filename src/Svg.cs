@@ -36,7 +36,7 @@ public static class Svg
                         sb.Append("M").Append(string.Join(" L", g.Select(T))).Append(" Z ");
                     sb.Append("\" fill=\"").Append(p.Color.Hex)
                       .Append("\" fill-rule=\"evenodd\" stroke=\"").Append(p.LineColor.Hex)
-                      .Append("\" stroke-width=\"").Append(p.Layer == "MAI-WALL" ? "1" : "0.5")
+                      .Append("\" stroke-width=\"").Append(p.Layer == Layers.Wall ? "1" : "0.5")
                       .Append("\" stroke-linejoin=\"miter\"/>\n");
                     break;
                 case PrimKind.Fill:

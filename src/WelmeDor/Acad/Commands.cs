@@ -47,7 +47,7 @@ namespace WelmeDor.Acad
                 // rolled back. A locked layer also gets a hint naming the layers involved.
                 doc.Editor.WriteMessage(
                     "\nwelmeDor: " + e.ErrorStatus + " (" + e.Message + "). Nothing was changed." +
-                    (e.ErrorStatus == ErrorStatus.OnLockedLayer ? " Unlock the boundary and MAI-* layers." : ""));
+                    (e.ErrorStatus == ErrorStatus.OnLockedLayer ? " Unlock the boundary and " + Layers.Prefix + "* layers." : ""));
             }
             catch (System.Exception e) { doc.Editor.WriteMessage("\nwelmeDor: " + e.Message + ". Nothing was changed."); }
         }
@@ -164,8 +164,8 @@ namespace WelmeDor.Acad
 
         static bool IsGenerated(Entity e)
         {
-            // The MAI- layer prefix marks generated lines, matched without regard to case.
-            return e.Layer.StartsWith("MAI-", StringComparison.OrdinalIgnoreCase);
+            // The add-in's layer prefix marks generated lines, matched without regard to case.
+            return e.Layer.StartsWith(Layers.Prefix, StringComparison.OrdinalIgnoreCase);
         }
 
         sealed class Link
