@@ -67,7 +67,7 @@ namespace WelmeDor.Core
 
         static string FilePath
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "welmeDor", "settings.txt"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "welmeDor", "settings.txt"); }
         }
 
         static Settings() { Load(); }

@@ -312,5 +312,29 @@ namespace WelmeDor.Tests
                 Assert.True(t.Color.IsByLayer);
             }
         }
+
+        [Fact]
+        public void ARegionAutoCADRefusesIsFilledWithItsTilesAndAFillThatCannotBeBuiltIsCounted()
+        {
+            var db = new Database(true, true);
+            var frame = new UnitFrame { Origin = new V2(0, 0), Ux = new V2(1, 0), Uy = new V2(0, 1), Scale = 1, W = 6, D = 9 };
+            // Outlines with no area, which AutoCAD will not hatch.
+            var flat = new List<V2> { new V2(0, 0), new V2(2, 0), new V2(4, 0) };
+            var prims = new List<Prim>
+            {
+                new Prim { Kind = PrimKind.Region, Pts = flat, Holes = new List<List<V2>>(), Tiles = new List<double[]> { new[] { 0.0, 0, 2, 1 }, new[] { 2.0, 0, 4, 2 } }, Layer = Layers.Wall, HatchLayer = Layers.WallHatch, ByLayer = true },
+                new Prim { Kind = PrimKind.Fill, Pts = flat, Layer = Layers.Furniture },
+            };
+            AcadWriter.FailedFills = 0;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                AcadWriter.EnsureTables(tr, db);
+                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                List<Entity> drawn = AcadWriter.Write(tr, db, space, prims, frame, 0).Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+                Assert.Equal(2, drawn.OfType<Hatch>().Count(h => h.Layer == Layers.WallHatch));
+                Assert.Single(drawn.OfType<Polyline>());
+                Assert.Equal(1, AcadWriter.FailedFills);
+            }
+        }
     }
 }
