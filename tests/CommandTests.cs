@@ -87,6 +87,26 @@ namespace WelmeDor.Tests
         }
 
         [Fact]
+        public void ALockedPlanLayerStopsThePlanAndLeavesTheDrawingAsItWas()
+        {
+            using (var s = new Session())
+            {
+                string h = Planned(s);
+                int before = s.Entities().Count;
+                using (var tr = s.Db.TransactionManager.StartTransaction())
+                {
+                    var layers = (LayerTable)tr.GetObject(s.Db.LayerTableId, OpenMode.ForRead);
+                    ((LayerTableRecord)tr.GetObject(layers[Layers.Text], OpenMode.ForWrite)).IsFrozen = true;
+                    tr.Commit();
+                }
+                string o = s.Type("MAIPLANFLIP", h);
+                Assert.Contains("\nLayer(s) CYLETIX-TEXT are locked or frozen. Unlock/thaw them and run the command again.", o);
+                Assert.Equal((short)0, s.Link(h)[2]);
+                Assert.Equal(before, s.Entities().Count);
+            }
+        }
+
+        [Fact]
         public void MaiPlanBatchPlansOnlyTheBoundariesInEveryCorridorMode()
         {
             using (var s = new Session())
