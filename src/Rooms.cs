@@ -18,7 +18,6 @@ namespace WelmeDor.Core
         public double W { get { return X1 - X0; } }
         public double H { get { return Y1 - Y0; } }
         public double Cx { get { return (X0 + X1) / 2; } }
-        public double Cy { get { return (Y0 + Y1) / 2; } }
         public double Area { get { return W * H; } }
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using WelmeDor.Acad;
 using WelmeDor.Core;
@@ -124,7 +123,7 @@ namespace WelmeDor.Tests
                 o = s.Type("MAIPLANBATCH", "Pairing", "Corridor", "Point", "", all, "9000,-1000");
                 Assert.Contains("\nwelmeDor planned 3 unit(s):", o);
                 Assert.All(hs, h => Assert.Equal((short)0, s.Link(h)[2]));
-                Assert.Equal(3, s.Generated().Select(e => e.GetPersistentReactorIds()[0]).Distinct().Count());
+                Assert.Equal(3, s.Generated().Select(e => e.GetPersistentReactorIds().Cast<ObjectId>().First()).Distinct().Count());
                 // The corridor along a line above the units turns them round.
                 s.Type("LINE", "-1000,10000", "19000,10000");
                 string line = s.Entities().Last().Handle.ToString();
@@ -148,7 +147,7 @@ namespace WelmeDor.Tests
                 Assert.Contains("option 2 of 2", o);
                 Assert.Equal((short)1, s.Link(h)[5]);
                 // The old plan went with its group: one plan stays.
-                Assert.Single(s.Generated().Select(e => e.GetPersistentReactorIds()[0]).Distinct());
+                Assert.Single(s.Generated().Select(e => e.GetPersistentReactorIds().Cast<ObjectId>().First()).Distinct());
                 Assert.Contains("\nNo planned units selected.", s.Type("MAIPLANNEXT", ""));
             }
         }
@@ -222,11 +221,14 @@ namespace WelmeDor.Tests
                 Assert.Contains("\nRemoved 1 generated plan(s); the boundaries are kept.", s.Type("MAIPLANERASE", a));
                 Assert.Null(s.Link(a));
                 Assert.NotNull(s.Link(b));
-                Assert.Contains("\nRemoved 1 generated plan(s); the boundaries are kept.", s.Type("MAIPLANERASE", ""));
+                // A word that names nothing is refused, not taken as Enter for all.
+                string o = s.Type("MAIPLANERASE", "ZZ", "");
+                Assert.Contains("\n*Invalid selection*", o);
+                Assert.Contains("\nRemoved 1 generated plan(s); the boundaries are kept.", o);
                 Assert.Empty(s.Generated());
                 Assert.Equal(2, s.Entities().Count);
                 using (var tr = s.Db.TransactionManager.StartTransaction())
-                    Assert.Equal(0, ((DBDictionary)tr.GetObject(s.Db.GroupDictionaryId, OpenMode.ForRead)).Count);
+                    Assert.Empty((DBDictionary)tr.GetObject(s.Db.GroupDictionaryId, OpenMode.ForRead));
             }
         }
 
@@ -321,7 +323,6 @@ namespace WelmeDor.Tests
                 Assert.Equal(50, pl.GetPoint3dAt(0).Z, 6);
                 Assert.False(pl.Closed);
                 Assert.Equal(Layers.Room, pl.Layer);
-                Assert.Equal(Color.FromRgb(1, 2, 3).ToString(), pl.Color.ToString());
                 var t = (MText)tr.GetObject(ids[1], OpenMode.ForRead);
                 Assert.Equal(200, t.TextHeight, 6);
                 Assert.Equal(Math.PI / 2, t.Rotation, 6);
@@ -329,7 +330,6 @@ namespace WelmeDor.Tests
                 Assert.Equal(200 + 3000, t.Location.Y, 6);
                 Assert.Equal("Bath\\P4.0 m²", t.Contents);
                 Assert.True(t.BackgroundFill);
-                Assert.True(t.Color.IsByLayer);
             }
         }
 

@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Editor Editor { get; }
         public Database Database { get; }
-        public string Name { get { return "Drawing1.dwg"; } }
     }
 
     public sealed class DocumentCollection

@@ -16,12 +16,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         ForRead = 0,
         ForWrite = 1,
-        ForNotify = 2,
     }
 
     public enum UnitsValue
     {
-        Undefined = 0,
         Inches = 1,
         Feet = 2,
         Millimeters = 4,
@@ -33,35 +31,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum LineWeight
     {
         ByLineWeightDefault = -3,
-        ByBlock = -2,
-        ByLayer = -1,
-        LineWeight000 = 0,
-        LineWeight005 = 5,
-        LineWeight009 = 9,
         LineWeight013 = 13,
-        LineWeight015 = 15,
-        LineWeight018 = 18,
-        LineWeight020 = 20,
-        LineWeight025 = 25,
-        LineWeight030 = 30,
         LineWeight035 = 35,
-        LineWeight040 = 40,
-        LineWeight050 = 50,
-        LineWeight053 = 53,
-        LineWeight060 = 60,
-        LineWeight070 = 70,
-        LineWeight080 = 80,
-        LineWeight090 = 90,
-        LineWeight100 = 100,
-        LineWeight106 = 106,
-        LineWeight120 = 120,
-        LineWeight140 = 140,
-        LineWeight158 = 158,
-        LineWeight200 = 200,
-        LineWeight211 = 211,
     }
 
-    public struct Handle : IEquatable<Handle>
+    public struct Handle
     {
         public Handle(long value)
         {
@@ -70,11 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public long Value { get; }
 
-        public bool Equals(Handle other) { return Value == other.Value; }
-        public override bool Equals(object obj) { return obj is Handle && Equals((Handle)obj); }
-        public override int GetHashCode() { return Value.GetHashCode(); }
-        public static bool operator ==(Handle a, Handle b) { return a.Value == b.Value; }
-        public static bool operator !=(Handle a, Handle b) { return a.Value != b.Value; }
         public override string ToString() { return Value.ToString("X", CultureInfo.InvariantCulture); }
     }
 
@@ -91,14 +60,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull { get { return Target == null; } }
         public bool IsValid { get { return Target != null && Target.Database != null; } }
         public bool IsErased { get { return Target != null && Target.IsErased; } }
-        public Handle Handle { get { return Target == null ? new Handle(0) : Target.Handle; } }
 
         public bool Equals(ObjectId other) { return ReferenceEquals(Target, other.Target); }
         public override bool Equals(object obj) { return obj is ObjectId && Equals((ObjectId)obj); }
         public override int GetHashCode() { return RuntimeHelpers.GetHashCode(Target); }
         public static bool operator ==(ObjectId a, ObjectId b) { return a.Equals(b); }
         public static bool operator !=(ObjectId a, ObjectId b) { return !a.Equals(b); }
-        public override string ToString() { return "(" + Handle + ")"; }
     }
 
     public class ObjectIdCollection : IDisposable, IEnumerable
@@ -106,9 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<ObjectId> items = new List<ObjectId>();
 
         public int Add(ObjectId value) { items.Add(value); return items.Count - 1; }
-        public int Count { get { return items.Count; } }
-        public ObjectId this[int index] { get { return items[index]; } set { items[index] = value; } }
-        public bool Contains(ObjectId value) { return items.Contains(value); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
         public void Dispose() { }
     }
@@ -123,10 +87,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public short TypeCode { get; }
         public object Value { get; }
-        public override string ToString() { return "(" + TypeCode + "," + Value + ")"; }
     }
 
-    public class ResultBuffer : IDisposable, IEnumerable
+    public class ResultBuffer : IDisposable
     {
         readonly List<TypedValue> items = new List<TypedValue>();
 
@@ -135,13 +98,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (values != null) items.AddRange(values);
         }
 
-        public void Add(TypedValue value) { items.Add(value); }
         public TypedValue[] AsArray() { return items.ToArray(); }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
         public void Dispose() { }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         internal Database db;
         internal long handle;
@@ -165,11 +126,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal virtual void OnErased()
-        {
-        }
-
-        // Open modes are not tracked, so there is nothing to upgrade.
-        public void UpgradeOpen()
         {
         }
 
@@ -197,7 +153,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ResultBuffer XData
         {
-            get { return xdata.Count == 0 ? null : new ResultBuffer(xdata.SelectMany(a => a).ToArray()); }
             set
             {
                 if (value == null) return;
@@ -239,10 +194,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return xdata.FindIndex(a => string.Equals((string)a[0].Value, appName, StringComparison.OrdinalIgnoreCase));
         }
 
-        public void Dispose()
-        {
-        }
-
         // Records how to undo a change made inside a transaction.
         internal void Log(Action undo)
         {
@@ -265,8 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBDictionary : DBObject, IEnumerable
     {
         List<DBDictionaryEntry> entries = new List<DBDictionaryEntry>();
-
-        public int Count { get { return entries.Count; } }
 
         int Find(string key)
         {
@@ -295,13 +244,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public ObjectId Remove(string key)
-        {
-            ObjectId id = GetAt(key);
-            Change(list => list.RemoveAt(Find(key)));
-            return id;
-        }
-
         internal void RemoveValue(ObjectId id)
         {
             if (entries.Any(e => e.Value == id)) Change(list => list.RemoveAll(e => e.Value == id));
@@ -322,14 +264,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<ObjectId> members = new List<ObjectId>();
 
+        // Nothing reads the description or the selectable flag back, so they are not kept.
         public Group(string description, bool selectable)
         {
-            Description = description;
-            Selectable = selectable;
         }
-
-        public string Description { get; set; }
-        public bool Selectable { get; set; }
 
         public void Append(ObjectIdCollection ids)
         {
@@ -362,7 +300,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name { get; set; }
     }
 
-    public abstract class SymbolTable : DBObject, IEnumerable
+    public abstract class SymbolTable : DBObject
     {
         readonly List<SymbolTableRecord> records = new List<SymbolTableRecord>();
 
@@ -393,11 +331,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Log(() => records.Remove(value));
             return id;
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return records.Where(r => !r.IsErased).Select(r => r.ObjectId).ToList().GetEnumerator();
-        }
     }
 
     public class LayerTable : SymbolTable
@@ -410,7 +343,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public bool IsLocked { get; set; }
         public bool IsFrozen { get; set; }
-        public bool IsOff { get; set; }
     }
 
     public class RegAppTable : SymbolTable
@@ -563,11 +495,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return GetObject(id, mode, false, false);
         }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
-        {
-            return GetObject(id, mode, openErased, false);
-        }
-
         // Every open hands out the one in-memory object; open modes and locked layers are not enforced.
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
@@ -582,7 +509,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void Commit() { End(true); }
-        public void Abort() { End(false); }
         public void Dispose() { End(false); }
 
         void End(bool commit)

@@ -16,8 +16,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus
     {
         None = 5000,
-        Modeless = 5027,
-        Other = 5028,
         OK = 5100,
         Keyword = -5005,
         Cancel = -5002,
@@ -34,12 +32,7 @@ namespace Autodesk.AutoCAD.EditorInput
     [Flags]
     public enum UserInputControls
     {
-        NoZeroResponseAccepted = 2,
-        NoNegativeResponseAccepted = 4,
-        NullResponseAccepted = 8,
         Accept3dCoordinates = 128,
-        AcceptOtherInputString = 2048,
-        GovernedByOrthoMode = 4096,
     }
 
     public class Keyword
@@ -48,13 +41,10 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             GlobalName = globalName;
             LocalName = localName;
-            DisplayName = localName;
         }
 
         public string GlobalName { get; set; }
         public string LocalName { get; set; }
-        public string DisplayName { get; set; }
-        public bool Visible { get; set; } = true;
     }
 
     public class KeywordCollection : IEnumerable
@@ -101,7 +91,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public bool AllowNone { get; set; }
-        public bool AllowArbitraryInput { get; set; }
     }
 
     public class PromptPointOptions : PromptOptions
@@ -109,10 +98,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointOptions(string message) : base(message)
         {
         }
-
-        public bool AllowNone { get; set; }
-        public bool UseBasePoint { get; set; }
-        public Point3d BasePoint { get; set; }
     }
 
     public class PromptEntityOptions : PromptOptions
@@ -124,7 +109,6 @@ namespace Autodesk.AutoCAD.EditorInput
         {
         }
 
-        public bool AllowNone { get; set; }
         public void SetRejectMessage(string message) { reject = message; }
         public void AddAllowedClass(Type type, bool exactMatch) { allowed.Add(new KeyValuePair<Type, bool>(type, exactMatch)); }
     }
@@ -173,7 +157,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get { return Point3d.Origin; } }
     }
 
     public class PromptFileNameResult : PromptResult
@@ -214,7 +197,6 @@ namespace Autodesk.AutoCAD.EditorInput
             items = ids.Select(id => new SelectedObject(id)).ToList();
         }
 
-        public int Count { get { return items.Count; } }
         public ObjectId[] GetObjectIds() { return items.Select(s => s.ObjectId).ToArray(); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
@@ -246,10 +228,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class JigPromptPointOptions : JigPromptOptions
     {
-        public JigPromptPointOptions()
-        {
-        }
-
         public JigPromptPointOptions(string message)
         {
             Message = message;
@@ -299,11 +277,6 @@ namespace Autodesk.AutoCAD.EditorInput
             output.Write(message);
         }
 
-        public void WriteMessage(string format, params object[] args)
-        {
-            output.Write(string.Format(format, args));
-        }
-
         // Shows the prompt and reads one answer: null for end of input or ESC.
         string Ask(string message, KeywordCollection keywords)
         {
@@ -312,7 +285,7 @@ namespace Autodesk.AutoCAD.EditorInput
             var text = new System.Text.StringBuilder("\n").Append(m);
             if (keywords != null && keywords.Count > 0 && !m.Contains("["))
             {
-                text.Append(" [").Append(string.Join("/", keywords.Cast<Keyword>().Where(k => k.Visible).Select(k => k.DisplayName))).Append(']');
+                text.Append(" [").Append(string.Join("/", keywords.Cast<Keyword>().Select(k => k.LocalName))).Append(']');
             }
             if (keywords != null && !string.IsNullOrEmpty(keywords.Default)) text.Append(" <").Append(keywords.Default).Append('>');
             output.Write(text.Append(": ").ToString());
@@ -333,7 +306,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (a.Length == 0) return new PromptResult(PromptStatus.None, "");
                 Keyword k = options.Keywords.Match(a);
                 if (k != null) return new PromptResult(PromptStatus.OK, k.GlobalName);
-                if (options.AllowArbitraryInput) return new PromptResult(PromptStatus.OK, a);
                 WriteMessage("\nInvalid option keyword.");
             }
         }
@@ -410,17 +382,23 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {
-            string a = Ask(options.MessageForAdding ?? "Select objects", null);
-            if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
-            var ids = new List<ObjectId>();
-            foreach (string word in a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            while (true)
             {
-                Entity e = FindEntity(word);
-                if (e != null && (filter == null || filter.Passes(e)) && !ids.Contains(e.ObjectId)) ids.Add(e.ObjectId);
+                string a = Ask(options.MessageForAdding ?? "Select objects", null);
+                if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
+                string[] words = a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                // As in AutoCAD, a word that names no entity is refused and the prompt asked again; only an empty
+                // line, or entities the filter drops, end it with nothing selected.
+                if (words.Any(w => FindEntity(w) == null))
+                {
+                    WriteMessage("\n*Invalid selection*");
+                    continue;
+                }
+                List<ObjectId> ids = words.Select(FindEntity).Where(e => filter == null || filter.Passes(e)).Select(e => e.ObjectId).Distinct().ToList();
+                return ids.Count == 0
+                    ? new PromptSelectionResult(PromptStatus.Error, null)
+                    : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
             }
-            return ids.Count == 0
-                ? new PromptSelectionResult(PromptStatus.Error, null)
-                : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
 
         public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options)

@@ -11,33 +11,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum HatchPatternType
     {
-        UserDefined = 0,
         PreDefined = 1,
-        CustomDefined = 2,
     }
 
     [Flags]
     public enum HatchLoopTypes
     {
         Default = 0,
-        External = 1,
-        Polyline = 2,
-        Derived = 4,
-        Textbox = 8,
         Outermost = 16,
     }
 
     public enum AttachmentPoint
     {
-        TopLeft = 1,
-        TopCenter,
-        TopRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        BottomLeft,
-        BottomCenter,
-        BottomRight,
+        MiddleCenter = 5,
     }
 
     public abstract class Entity : DBObject
@@ -59,12 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-
-        public short ColorIndex
-        {
-            get { return Color.ColorIndex; }
-            set { Color = Color.FromColorIndex(ColorMethod.ByAci, value); }
-        }
 
         public void SetDatabaseDefaults(Database sourceDatabase)
         {
@@ -112,10 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Line : Curve
     {
-        public Line()
-        {
-        }
-
         public Line(Point3d pointer1, Point3d pointer2)
         {
             StartPoint = pointer1;
@@ -134,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName { get { return "HATCH"; } }
         public bool Associative { get; set; }
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public int NumberOfLoops { get { return loops.Count; } }
 
         // Host-facing (not in AutoCAD's API): the loops' vertices, for the host's LIST.
@@ -181,7 +156,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Location { get; set; }
         public double TextHeight { get; set; } = 2.5;
         public double Rotation { get; set; }
-        public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
+        public AttachmentPoint Attachment { get; set; }
         public string Contents { get; set; } = "";
         public string Text { get { return (Contents ?? "").Replace("\\P", "\n"); } }
         public bool BackgroundFill { get; set; }

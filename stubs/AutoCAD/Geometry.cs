@@ -1,6 +1,5 @@
 // Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.Geometry): only the members the add-in calls, with real math.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.Geometry
@@ -15,8 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double X { get; }
         public double Y { get; }
-
-        public override string ToString() { return "(" + X + "," + Y + ")"; }
     }
 
     public struct Point3d
@@ -45,8 +42,6 @@ namespace Autodesk.AutoCAD.Geometry
             double dx = X - point.X, dy = Y - point.Y, dz = Z - point.Z;
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
-
-        public override string ToString() { return "(" + X + "," + Y + "," + Z + ")"; }
     }
 
     public struct Vector3d
@@ -62,7 +57,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis { get { return new Vector3d(1, 0, 0); } }
-        public static Vector3d YAxis { get { return new Vector3d(0, 1, 0); } }
         public static Vector3d ZAxis { get { return new Vector3d(0, 0, 1); } }
         public double Length { get { return Math.Sqrt(X * X + Y * Y + Z * Z); } }
 
@@ -83,71 +77,50 @@ namespace Autodesk.AutoCAD.Geometry
             double l = Length * vector.Length;
             return l > 0 && CrossProduct(vector).Length <= 1e-10 * l;
         }
-
-        public override string ToString() { return "(" + X + "," + Y + "," + Z + ")"; }
     }
 
     public struct CoordinateSystem3d
     {
-        internal CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
+        internal CoordinateSystem3d(Vector3d xAxis)
         {
-            Origin = origin;
             Xaxis = xAxis;
-            Yaxis = yAxis;
-            Zaxis = xAxis.CrossProduct(yAxis);
         }
 
-        public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
-        public Vector3d Zaxis { get; }
     }
 
-    // A 4x4 affine matrix, row-major; a default-constructed value is the identity.
+    // A 4x4 affine matrix, row-major; only the identity is ever built.
     public struct Matrix3d
     {
-        readonly double[] m;
-
-        Matrix3d(double[] values)
-        {
-            m = values;
-        }
-
-        public static Matrix3d Identity { get { return new Matrix3d(null); } }
+        public static Matrix3d Identity { get { return new Matrix3d(); } }
 
         internal double this[int row, int column]
         {
-            get { return m != null ? m[row * 4 + column] : row == column ? 1 : 0; }
+            get { return row == column ? 1 : 0; }
         }
 
         public CoordinateSystem3d CoordinateSystem3d
         {
-            get
-            {
-                return new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]),
-                    new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
-            }
+            get { return new CoordinateSystem3d(new Vector3d(this[0, 0], this[1, 0], this[2, 0])); }
         }
     }
 
-    public class Point2dCollection : IEnumerable
+    public class Point2dCollection
     {
         readonly List<Point2d> items = new List<Point2d>();
 
         public int Add(Point2d value) { items.Add(value); return items.Count - 1; }
         public int Count { get { return items.Count; } }
         public Point2d this[int index] { get { return items[index]; } set { items[index] = value; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
-    public class Point3dCollection : IEnumerable
+    public class Point3dCollection
     {
         readonly List<Point3d> items = new List<Point3d>();
 
         public int Add(Point3d value) { items.Add(value); return items.Count - 1; }
         public int Count { get { return items.Count; } }
         public Point3d this[int index] { get { return items[index]; } set { items[index] = value; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class DoubleCollection
@@ -155,7 +128,5 @@ namespace Autodesk.AutoCAD.Geometry
         readonly List<double> items = new List<double>();
 
         public int Add(double value) { items.Add(value); return items.Count - 1; }
-        public int Count { get { return items.Count; } }
-        public double this[int index] { get { return items[index]; } set { items[index] = value; } }
     }
 }

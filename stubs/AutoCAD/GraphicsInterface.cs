@@ -6,27 +6,18 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public enum FillType
-    {
-        FillAlways = 1,
-        FillNever = 2,
-    }
-
     public class SubEntityTraits
     {
         internal SubEntityTraits()
         {
         }
 
-        public short Color { get; set; }
         public EntityColor TrueColor { get; set; }
-        public FillType FillType { get; set; }
     }
 
     public abstract class Geometry
     {
         public bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker) { return true; }
-        public bool Polygon(Point3dCollection points) { return true; }
     }
 
     public class WorldGeometry : Geometry
@@ -40,6 +31,5 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public WorldGeometry Geometry { get; } = new WorldGeometry();
         public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
-        public bool RegenAbort { get { return false; } }
     }
 }

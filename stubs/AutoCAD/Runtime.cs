@@ -5,7 +5,6 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public enum ErrorStatus
     {
-        OK,
         KeyNotFound,
         UnknownHandle,
         InvalidInput,
@@ -35,26 +34,19 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
         UsePickSet = 2,
-        Redraw = 4,
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal)
-        {
-        }
-
+        // The host runs every command alike, so the flags are not kept.
         public CommandMethodAttribute(string globalName, CommandFlags flags)
         {
             GlobalName = globalName;
-            Flags = flags;
         }
 
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     // There is no status bar here, so the meter shows nothing.
