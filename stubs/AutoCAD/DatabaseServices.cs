@@ -339,7 +339,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
-        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+        public Color Color { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public bool IsLocked { get; set; }
         public bool IsFrozen { get; set; }

@@ -386,15 +386,15 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 string a = Ask(options.MessageForAdding ?? "Select objects", null);
                 if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
-                string[] words = a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                List<Entity> found = a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(FindEntity).ToList();
                 // As in AutoCAD, a word that names no entity is refused and the prompt asked again; only an empty
                 // line, or entities the filter drops, end it with nothing selected.
-                if (words.Any(w => FindEntity(w) == null))
+                if (found.Contains(null))
                 {
                     WriteMessage("\n*Invalid selection*");
                     continue;
                 }
-                List<ObjectId> ids = words.Select(FindEntity).Where(e => filter == null || filter.Passes(e)).Select(e => e.ObjectId).Distinct().ToList();
+                List<ObjectId> ids = found.Where(e => filter == null || filter.Passes(e)).Select(e => e.ObjectId).Distinct().ToList();
                 return ids.Count == 0
                     ? new PromptSelectionResult(PromptStatus.Error, null)
                     : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));

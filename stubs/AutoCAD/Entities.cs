@@ -44,12 +44,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+        public Color Color { get; set; }
 
         public void SetDatabaseDefaults(Database sourceDatabase)
         {
             layer = ((LayerTableRecord)sourceDatabase.Clayer.Target).Name;
-            Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         }
     }
 
