@@ -484,8 +484,9 @@ namespace WelmeDor.Acad
         {
             var opts = new PromptKeywordOptions("\nUnit type");
             foreach (string k in TypeKeywords) opts.Keywords.Add(k);
-            // The current setting is offered as the default keyword.
-            opts.Keywords.Default = TypeKeywords[Array.IndexOf(TypeValues, Settings.Type)];
+            // The current setting is offered as the default keyword; an unknown one offers Auto,
+            // as in NextType.
+            opts.Keywords.Default = TypeKeywords[Math.Max(0, Array.IndexOf(TypeValues, Settings.Type))];
             opts.AllowNone = true;
             var res = ed.GetKeywords(opts);
             // Anything but a chosen keyword leaves the setting unchanged and returns false, and
