@@ -96,8 +96,8 @@ namespace WelmeDor.Core
 
         static void Piece(List<Prim> o, List<V2> pts)
         {
-            Fill(o, pts, Palette.FurnFill, "CYLETIX-FURNITURE");
-            Line(o, pts, true, Palette.FurnLine, "CYLETIX-FURNITURE");
+            Fill(o, pts, Palette.FurnFill, Layers.Furniture);
+            Line(o, pts, true, Palette.FurnLine, Layers.Furniture);
         }
 
         static void Text(List<Prim> o, double x, double y, double h, string s, string layer, Rgb c,
@@ -408,8 +408,8 @@ namespace WelmeDor.Core
                 double y = D - 0.075;
                 // The cut reaches 0.005 past the wall's inner face so it overlaps the floor edge.
                 merges.Add(Rect(x0, D - Ext - 0.005, x1, D));
-                Line(o, new List<V2> { new V2(x0, y), new V2(x1, y) }, false, Palette.Line, "CYLETIX-OPENING");
-                Line(o, Box(x0, y - 0.075, x1, y + 0.075), true, Palette.Line, "CYLETIX-OPENING");
+                Line(o, new List<V2> { new V2(x0, y), new V2(x1, y) }, false, Palette.Line, Layers.Opening);
+                Line(o, Box(x0, y - 0.075, x1, y + 0.075), true, Palette.Line, Layers.Opening);
             }
             // entry door in the bottom outer wall, with an arrow pointing in
             foreach (var l in access.Links)
@@ -437,9 +437,9 @@ namespace WelmeDor.Core
                 writeDoor(on, p0, dw, nearLow, 1, 0.075);
                 distinctSharedSides[l.IB].Add(0);
                 // The arrow sits below y=0, outside the unit, and points up into it.
-                Line(o, new List<V2> { new V2(p0 + dw / 2, -0.38), new V2(p0 + dw / 2, -0.12) }, false, Palette.Warn, "CYLETIX-OPENING");
+                Line(o, new List<V2> { new V2(p0 + dw / 2, -0.38), new V2(p0 + dw / 2, -0.12) }, false, Palette.Warn, Layers.Opening);
                 Line(o, new List<V2> { new V2(p0 + dw / 2 - 0.10, -0.24), new V2(p0 + dw / 2, -0.12),
-                                           new V2(p0 + dw / 2 + 0.10, -0.24) }, false, Palette.Warn, "CYLETIX-OPENING");
+                                           new V2(p0 + dw / 2 + 0.10, -0.24) }, false, Palette.Warn, Layers.Opening);
                 if (report != null) report.Openings.Add(new DrawnOpening { Link = l, Kind = "entry", A0 = p0, A1 = p0 + dw });
                 // Only the first entry link is drawn.
                 break;
@@ -454,9 +454,9 @@ namespace WelmeDor.Core
             for (int i = 0; i < floors.Length; i++)
             {
                 var f = Palette.RoomFill(access.Groups[i].Room);
-                foreach (var p in split.Floors[i]) dprims.Add(Region(p, "CYLETIX-ROOM", "CYLETIX-ROOM-HATCH", f, Palette.Shade(f), false));
+                foreach (var p in split.Floors[i]) dprims.Add(Region(p, Layers.Room, Layers.RoomHatch, f, Palette.Shade(f), false));
             }
-            foreach (var p in split.Walls) dprims.Add(Region(p, "CYLETIX-WALL", "CYLETIX-WALL-HATCH", Palette.Wall, Palette.Ink, true));
+            foreach (var p in split.Walls) dprims.Add(Region(p, Layers.Wall, Layers.WallHatch, Palette.Wall, Palette.Ink, true));
             // Regions are inserted at the front so they draw under the openings and lines already
             // in o.
             o.InsertRange(0, dprims);
@@ -506,7 +506,7 @@ namespace WelmeDor.Core
                 // The area goes on a second line only when four text heights fit and the room is
                 // indoors.
                 string txt = q.H >= 4 * h && !Rooms.IsOutdoor(r.Room) ? name + "\n" + area_s : name;
-                Text(o, q.Cx, q.Cy, h, txt, "CYLETIX-TEXT", Palette.Ink, true, Palette.RoomFill(r.Room));
+                Text(o, q.Cx, q.Cy, h, txt, Layers.Text, Palette.Ink, true, Palette.RoomFill(r.Room));
             }
 
             // outline the groups the access plan could not reach
@@ -517,18 +517,18 @@ namespace WelmeDor.Core
                 {
                     var q = inner[li];
                     if (q.W <= 0.10 || q.H <= 0.10) continue;
-                    Line(o, Box(q.X0 + 0.04, q.Y0 + 0.04, q.X1 - 0.04, q.Y1 - 0.04), true, Palette.Warn, "CYLETIX-INFO");
+                    Line(o, Box(q.X0 + 0.04, q.Y0 + 0.04, q.X1 - 0.04, q.Y1 - 0.04), true, Palette.Warn, Layers.Info);
                 }
             }
 
             if (info != null)
             {
-                Text(o, W / 2, -0.62, Fit(info.Title, 0.24, W), info.Title, "CYLETIX-INFO", Palette.Ink, false, Palette.Ink, true);
-                Text(o, W / 2, -0.93, Fit(info.Detail, 0.15, W), info.Detail, "CYLETIX-INFO", Palette.Ink, false, Palette.Ink, true);
+                Text(o, W / 2, -0.62, Fit(info.Title, 0.24, W), info.Title, Layers.Info, Palette.Ink, false, Palette.Ink, true);
+                Text(o, W / 2, -0.93, Fit(info.Detail, 0.15, W), info.Detail, Layers.Info, Palette.Ink, false, Palette.Ink, true);
                 if (info.Warnings.Count > 0)
                 {
                     string w = string.Join(" · ", info.Warnings);
-                    Text(o, W / 2, -1.18, Fit(w, 0.14, W), w, "CYLETIX-INFO", Palette.Warn, false, Palette.Warn);
+                    Text(o, W / 2, -1.18, Fit(w, 0.14, W), w, Layers.Info, Palette.Warn, false, Palette.Warn);
                 }
             }
             return o;
@@ -565,23 +565,23 @@ namespace WelmeDor.Core
             {
                 double x = s.At + dir * ht;
                 V2 hinge = new V2(x, end);
-                Line(o, new List<V2> { hinge, new V2(x + dir * w, end) }, false, Palette.Line, "CYLETIX-OPENING");
+                Line(o, new List<V2> { hinge, new V2(x + dir * w, end) }, false, Palette.Line, Layers.Opening);
                 double a0 = dir > 0 ? 0 : Math.PI;
                 // a0 points along the open leaf, and a1 points along the wall toward where the
                 // free end lands when closed. Norm keeps the sweep at ±90°. Example: dir=−1 with
                 // the hinge at the high end gives a0=π and a1=−π/2, a raw sweep of −3π/2, which
                 // becomes +π/2, so the arc runs from π to 3π/2.
                 double a1 = dw > end ? Math.PI / 2 : -Math.PI / 2;
-                Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, "CYLETIX-OPENING");
+                Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, Layers.Opening);
             }
             else
             {
                 double y = s.At + dir * ht;
                 V2 hinge = new V2(end, y);
-                Line(o, new List<V2> { hinge, new V2(end, y + dir * w) }, false, Palette.Line, "CYLETIX-OPENING");
+                Line(o, new List<V2> { hinge, new V2(end, y + dir * w) }, false, Palette.Line, Layers.Opening);
                 double a0 = dir > 0 ? Math.PI / 2 : -Math.PI / 2;
                 double a1 = dw > end ? 0 : Math.PI;
-                Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, "CYLETIX-OPENING");
+                Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, Layers.Opening);
             }
         }
 
@@ -601,8 +601,8 @@ namespace WelmeDor.Core
             // centreline (−0.045..−0.01 and 0.01..0.045).
             double b = (a0 + a1) / 2;
             cuts.Add(Gap(s, a0, a1 - a0, depth));
-            Line(o, Panel(s, a0, b + 0.05, -0.045, -0.01), true, Palette.Line, "CYLETIX-OPENING");
-            Line(o, Panel(s, b - 0.05, a1, 0.01, 0.045), true, Palette.Line, "CYLETIX-OPENING");
+            Line(o, Panel(s, a0, b + 0.05, -0.045, -0.01), true, Palette.Line, Layers.Opening);
+            Line(o, Panel(s, b - 0.05, a1, 0.01, 0.045), true, Palette.Line, Layers.Opening);
         }
 
         static List<V2> Panel(Shared s, double a0, double a1, double n0, double n1)
@@ -616,9 +616,9 @@ namespace WelmeDor.Core
             // The cut half-depth is ht−0.005+0.01, so ht=0.075 gives ±0.08.
             cuts.Add(Gap(s, a0, a1 - a0, ht - 0.005));
             var box = s.Vertical ? Box(s.At - ht, a0, s.At + ht, a1) : Box(a0, s.At - ht, a1, s.At + ht);
-            Line(o, box, true, Palette.Line, "CYLETIX-OPENING");
+            Line(o, box, true, Palette.Line, Layers.Opening);
             Line(o, s.Vertical ? new List<V2> { new V2(s.At, a0), new V2(s.At, a1) }
-                                : new List<V2> { new V2(a0, s.At), new V2(a1, s.At) }, false, Palette.Line, "CYLETIX-OPENING");
+                                : new List<V2> { new V2(a0, s.At), new V2(a1, s.At) }, false, Palette.Line, Layers.Opening);
         }
 
         // where a piece of furniture of depth d and width w sits against one wall of a rect
@@ -783,7 +783,7 @@ namespace WelmeDor.Core
                             var sink = Against(q, side, 0.5, Math.Min(0.45, depth - 0.12), sh.Value - w / 2 + 0.45);
                             Piece(o, Offset(sink, side, 0.08));
                             var hood = Mid(Against(q, side, 0.5, 0.6, sh.Value + w / 2 - 0.4));
-                            Line(o, Ellipse(hood.X, hood.Y, 0.10, 0.10, 14), true, Palette.FurnLine, "CYLETIX-FURNITURE");
+                            Line(o, Ellipse(hood.X, hood.Y, 0.10, 0.10, 14), true, Palette.FurnLine, Layers.Furniture);
                             return true;
                         }
                     }
@@ -803,8 +803,8 @@ namespace WelmeDor.Core
                         var tub = Corner(q, end, 0.85, 0.85, true);
                         if (Put(o, tub, keep))
                         {
-                            Line(o, new List<V2> { tub[0], tub[2] }, false, Palette.FurnLine, "CYLETIX-FURNITURE");
-                            Line(o, new List<V2> { tub[1], tub[3] }, false, Palette.FurnLine, "CYLETIX-FURNITURE");
+                            Line(o, new List<V2> { tub[0], tub[2] }, false, Palette.FurnLine, Layers.Furniture);
+                            Line(o, new List<V2> { tub[1], tub[3] }, false, Palette.FurnLine, Layers.Furniture);
                         }
                         // put tracks only this 0.42 x 0.70 piece; it decides both the return value
                         // and the fallback below.
@@ -814,7 +814,7 @@ namespace WelmeDor.Core
                     {
                         // This expression always yields end, the wall opposite doorSide.
                         var shower = Corner(q, ((doorSide == 0 || doorSide == 2) ? (doorSide == 0 ? 2 : 0) : (doorSide == 1 ? 3 : 1)), 0.85, Math.Min(0.85, Along(q, end)), true);
-                        if (Put(o, shower, keep)) Line(o, new List<V2> { shower[0], shower[2] }, false, Palette.FurnLine, "CYLETIX-FURNITURE");
+                        if (Put(o, shower, keep)) Line(o, new List<V2> { shower[0], shower[2] }, false, Palette.FurnLine, Layers.Furniture);
                         if (!doors.Contains((end + 1) % 4)) put = Put(o, Against(q, (end + 1) % 4, hanger, 0.70, 0), keep);
                     }
                     if (!put)
@@ -839,7 +839,7 @@ namespace WelmeDor.Core
                         if (Put(o, cyl, keep))
                         {
                             var m = Mid(cyl);
-                            Line(o, Ellipse(m.X, m.Y, 0.14, 0.10, 14), true, Palette.FurnLine, "CYLETIX-FURNITURE");
+                            Line(o, Ellipse(m.X, m.Y, 0.14, 0.10, 14), true, Palette.FurnLine, Layers.Furniture);
                         }
                     }
                     return put;
@@ -850,12 +850,12 @@ namespace WelmeDor.Core
                         if (Across(q, side) < 0.55 || Along(q, side) < 0.6) continue;
                         var rail = Against(q, side, Along(q, side) - 0.02, 0.55);
                         if (Hits(rail, keep)) continue;
-                        Line(o, rail, true, Palette.FurnLine, "CYLETIX-FURNITURE");
+                        Line(o, rail, true, Palette.FurnLine, Layers.Furniture);
                         Mark(keep, rail);
                         var mid = Mid(rail);
                         Line(o, side == 0 || side == 2 ? new List<V2> { new V2(rail[0].X + 0.05, mid.Y), new V2(rail[1].X - 0.05, mid.Y) }
                                                         : new List<V2> { new V2(mid.X, rail[0].Y + 0.05), new V2(mid.X, rail[2].Y - 0.05) },
-                              false, Palette.FurnLine, "CYLETIX-FURNITURE");
+                              false, Palette.FurnLine, Layers.Furniture);
                         // A second rail is added only when the wall of the rail just placed leaves
                         // at least 1.5 m across. Only the first two walls in Walls order are
                         // tried.
@@ -932,7 +932,7 @@ namespace WelmeDor.Core
                         if (Put(o, unit, keep))
                         {
                             var m = Mid(unit);
-                            Line(o, Ellipse(m.X, m.Y, 0.11, 0.11, 14), true, Palette.FurnLine, "CYLETIX-FURNITURE");
+                            Line(o, Ellipse(m.X, m.Y, 0.11, 0.11, 14), true, Palette.FurnLine, Layers.Furniture);
                         }
                     }
                     return true;
