@@ -152,7 +152,7 @@ namespace WelmeDor.Core {
 			// Union-find with path halving.
 			Func<int, int> find = null; find = k => { while (parent[k] != k) { parent[k] = parent[parent[k]]; k = parent[k]; } return k; };
 			// The test uses the raw shared length, not Clear.
-			foreach (var s in all) if (rs[s.I].Room == rs[s.J].Room && s.Length >= MergeMin - 1e-6) {
+			foreach (var s in all) if (rs[s.I].Room == rs[s.J].Room && s.Length >= MergeMin - Tol) {
 					// The smaller index becomes the root, so each group's root is its lowest leaf.
 					// Groups are therefore numbered in order of that leaf.
 					int a = find(s.I), b = find(s.J); if (a != b) parent[Math.Max(a, b)] = Math.Min(a, b);
@@ -201,12 +201,12 @@ namespace WelmeDor.Core {
 				// Only leaves on the entrance edge are considered. The result is -1 when none has
 				// EntryMin of clear width.
 				for (int i = 0; i < n; i++) if (rs[i].Room == code && rs[i].Y0 < Tol && (best < 0 || CorridorClear(rs[i], W) > CorridorClear(rs[best], W) + Tol)) best = i;
-				return best < 0 || CorridorClear(rs[best], W) < EntryMin - 1e-6 ? -1 : best;
+				return best < 0 || CorridorClear(rs[best], W) < EntryMin - Tol ? -1 : best;
 			};
 			// Open-plan spaces join through the full-width interior partitions.
 			for (int a = 0; a < G; a++) for (int b = a + 1; b < G; b++) if (IsOpen(groups[a].Room) && IsOpen(groups[b].Room)) {
 						var s = natural(a, b);
-						if (s != null && s.Clear >= OpenMin - 1e-6) doorway("open", a, b, s, "auto");
+						if (s != null && s.Clear >= OpenMin - Tol) doorway("open", a, b, s, "auto");
 					}
 			// Doors declared in the data.
 			if (doors != null) foreach (var d in doors) {
