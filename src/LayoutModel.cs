@@ -314,7 +314,7 @@ namespace WelmeDor.Core
             bool forced = force != null && Present.Contains(force);
             List<string> order = forced
                 ? new List<string> { force }
-                : Present.Select((k, i) => new { k, i }).OrderByDescending(t => probs[t.k]).ThenBy(t => Array.IndexOf(Classes, t.k)).Select(t => t.k).ToList();
+                : Present.OrderByDescending(k => probs[k]).ThenBy(k => Array.IndexOf(Classes, k)).ToList();
             string layout = order[0];
             List<Fitted> all = null;
             var sat = new List<Fitted>();

@@ -798,7 +798,7 @@ namespace WelmeDor.Acad
                 {
                     // Auto returns null when the corridor side cannot be settled, and the user's
                     // point then decides.
-                    if (corridor == "Auto") refs = Batch.CorridorReferences(polys, (V2?)null);
+                    if (corridor == "Auto") refs = Batch.CorridorReferences(polys, null);
                     if (refs == null)
                     {
                         PromptPointResult pr = ed.GetPoint(new PromptPointOptions(corridor == "Auto"
@@ -806,7 +806,7 @@ namespace WelmeDor.Acad
                             : "\nPick a point in the corridor"));
                         if (pr.Status != PromptStatus.OK) return;
                         Point3d cp = pr.Value.TransformBy(ed.CurrentUserCoordinateSystem);
-                        refs = Batch.CorridorReferences(polys, (V2?)new V2(cp.X, cp.Y));
+                        refs = Batch.CorridorReferences(polys, new V2(cp.X, cp.Y));
                     }
                 }
                 var ok = new List<Job>();
