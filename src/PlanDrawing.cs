@@ -332,16 +332,14 @@ namespace WelmeDor.Core
                     // room's floor, so the fill runs unbroken through the opening.
                     int into = (s.SideA == 1 || s.SideA == 2) ? l.IB : l.IA;
                     int other = into == l.IB ? l.IA : l.IB;
-                    double rl = Math.Max(clo, s.Vertical ? Math.Max(ri.Y0, ro.Y0) : Math.Max(ri.X0, ro.X0));
-                    double rh = Math.Min(chi, s.Vertical ? Math.Min(ri.Y1, ro.Y1) : Math.Min(ri.X1, ro.X1));
-                    merges.Add(s.Vertical ? Rect(s.At - 0.08, rl, s.At + 0.08, rh)
-                                           : Rect(rl, s.At - 0.08, rh, s.At + 0.08));
-                    addFloor(into, s.Vertical ? Rect(s.At - 0.08, rl, s.At, rh) : Rect(rl, s.At - 0.08, rh, s.At));
-                    addFloor(other, s.Vertical ? Rect(s.At, rl, s.At + 0.08, rh) : Rect(rl, s.At, rh, s.At + 0.08));
-                    double gmid = (rl + rh) / 2;
+                    merges.Add(s.Vertical ? Rect(s.At - 0.08, p0, s.At + 0.08, p1)
+                                           : Rect(p0, s.At - 0.08, p1, s.At + 0.08));
+                    addFloor(into, s.Vertical ? Rect(s.At - 0.08, p0, s.At, p1) : Rect(p0, s.At - 0.08, p1, s.At));
+                    addFloor(other, s.Vertical ? Rect(s.At, p0, s.At + 0.08, p1) : Rect(p0, s.At, p1, s.At + 0.08));
+                    double gmid = (p0 + p1) / 2;
                     // The clear zone is centred on the opening and is at most 0.8 m long; a 0.6 m
                     // opening gives lead 0.3.
-                    double lead = Math.Min(0.4, (rh - rl) / 2);
+                    double lead = Math.Min(0.4, (p1 - p0) / 2);
                     // a narrow kitchen keeps no clear zone on its side
                     Func<int, double> lead1 = k => rs[k].Room == "KITCHEN" && (s.Vertical ? rs[k].W : rs[k].H) < 1.30 ? 0 : 0.45;
                     writePair(s, gmid - lead, gmid + lead, lead1(l.IB), lead1(l.IA));
