@@ -177,8 +177,8 @@ namespace WelmeDor.Core
             int n = rs.Count;
             if (access == null) access = Access.Plan(rs, null, true);
             var adj = Adjacency(rs);
-            var distinctSharedSides = new HashSet<int>[n];
-            for (int i = 0; i < n; i++) distinctSharedSides[i] = new HashSet<int>();
+            var doorSides = new HashSet<int>[n];
+            for (int i = 0; i < n; i++) doorSides[i] = new HashSet<int>();
 
             // wall thickness taken off a room's side: outer ring, indoor/outdoor boundary, or interior
             Func<int, int, double> ext = (i, side) =>
@@ -255,7 +255,7 @@ namespace WelmeDor.Core
                 if (report != null) report.Openings.Add(new DrawnOpening { Link = l, Kind = "merge", A0 = lo, A1 = hi });
             }
 
-            var keep = new HashSet<long>();
+            var linked = new HashSet<long>();
             var keepRects = new List<R>();                    // kept strips, for the door-swing collision tests
 
             // clear zones swept by a hinged door, plus the approach on the other side
@@ -309,7 +309,7 @@ namespace WelmeDor.Core
                 // This is an unordered pair key, unique only while room indices stay below 1000.
                 // It is used below to skip AC windows where a door or opening already joins the
                 // two rooms.
-                keep.Add((long)Math.Min(l.IA, l.IB) * 1000 + Math.Max(l.IA, l.IB));
+                linked.Add((long)Math.Min(l.IA, l.IB) * 1000 + Math.Max(l.IA, l.IB));
                 var a = rs[l.IA].Room;
                 var b = rs[l.IB].Room;
                 // Passing l.IB makes A the IB room, so writePair sends intoDepth into IB and
@@ -341,8 +341,8 @@ namespace WelmeDor.Core
                     // opening gives lead 0.3.
                     double lead = Math.Min(0.4, (p1 - p0) / 2);
                     // a narrow kitchen keeps no clear zone on its side
-                    Func<int, double> lead1 = k => rs[k].Room == "KITCHEN" && (s.Vertical ? rs[k].W : rs[k].H) < 1.30 ? 0 : 0.45;
-                    writePair(s, gmid - lead, gmid + lead, lead1(l.IB), lead1(l.IA));
+                    Func<int, double> depth = k => rs[k].Room == "KITCHEN" && (s.Vertical ? rs[k].W : rs[k].H) < 1.30 ? 0 : 0.45;
+                    writePair(s, gmid - lead, gmid + lead, depth(l.IB), depth(l.IA));
                 }
                 else if (l.Kind == "slider" && clear >= 0.9)
                 {
@@ -374,8 +374,8 @@ namespace WelmeDor.Core
                 }
                 // IA meets this wall on its opposite side. These sets are the door sides that
                 // Furnish keeps free of furniture.
-                distinctSharedSides[l.IB].Add(s.SideA);
-                distinctSharedSides[l.IA].Add((s.SideA + 2) % 4);
+                doorSides[l.IB].Add(s.SideA);
+                doorSides[l.IA].Add((s.SideA + 2) % 4);
                 if (report != null) report.Openings.Add(new DrawnOpening { Link = l, Kind = l.Kind, A0 = p0, A1 = p1 });
             }
 
@@ -386,9 +386,9 @@ namespace WelmeDor.Core
                 foreach (var s in adj)
                 {
                     if (s.A != i || Rooms.IsOutdoor(rs[s.B].Room) || s.Len < 0.8) continue;
-                    if (keep.Contains((long)Math.Min(s.A, s.B) * 1000 + Math.Max(s.A, s.B))) continue;
+                    if (linked.Contains((long)Math.Min(s.A, s.B) * 1000 + Math.Max(s.A, s.B))) continue;
                     WindowAcross(o, s, s.S0 + Ext, s.S1 - Ext, 0.075, merges);
-                    distinctSharedSides[s.B].Add((s.SideA + 2) % 4);
+                    doorSides[s.B].Add((s.SideA + 2) % 4);
                 }
             }
             // a window in the top outer wall of every indoor room that reaches it
@@ -433,7 +433,7 @@ namespace WelmeDor.Core
                 bool nearLow = p0 + dw / 2 < r.Cx;
                 Door(o, on, p0, dw, nearLow, 1, merges, 0.075);   // into the unit
                 writeDoor(on, p0, dw, nearLow, 1, 0.075);
-                distinctSharedSides[l.IB].Add(0);
+                doorSides[l.IB].Add(0);
                 // The arrow sits below y=0, outside the unit, and points up into it.
                 Line(o, new List<V2> { new V2(p0 + dw / 2, -0.38), new V2(p0 + dw / 2, -0.12) }, false, Palette.Warn, Layers.Opening);
                 Line(o, new List<V2> { new V2(p0 + dw / 2 - 0.10, -0.24), new V2(p0 + dw / 2, -0.12),
@@ -473,14 +473,14 @@ namespace WelmeDor.Core
                 for (int gi = 0; gi < sizeOrder.Count; gi++)
                 {
                     var members = sizeOrder[gi];
-                    string r0 = access.Groups[gi].Room;
-                    if (!Furnish(o, r0, inner[members[0]], distinctSharedSides[members[0]], rs[members[0]], W, D, keepIn) && report != null) report.Unfurnished.Add(r0);
+                    string room = access.Groups[gi].Room;
+                    if (!Furnish(o, room, inner[members[0]], doorSides[members[0]], rs[members[0]], W, D, keepIn) && report != null) report.Unfurnished.Add(room);
                     if (members.Count > 1)
                     {
                         // Only the second leaf gets extra furniture, and only in LIVING and
                         // LIVING_BED groups; its result is not reported.
-                        string other = r0 == "LIVING" ? "DINING" : r0 == "LIVING_BED" ? "LIVING" : null;
-                        if (other != null) Furnish(o, other, inner[members[1]], distinctSharedSides[members[1]], rs[members[1]], W, D, keepIn);
+                        string other = room == "LIVING" ? "DINING" : room == "LIVING_BED" ? "LIVING" : null;
+                        if (other != null) Furnish(o, other, inner[members[1]], doorSides[members[1]], rs[members[1]], W, D, keepIn);
                     }
                 }
 
@@ -495,15 +495,15 @@ namespace WelmeDor.Core
                 if (q.W < 0.5 || q.H < 0.4) continue;
                 // The label area sums the gross rectangles, not the inner ones.
                 double area = sizeOrder[gi].Sum(j => rs[j].Area);
-                string name = Rooms.Label[r.Room], area_s = F(area, "0.0") + " m²";
+                string name = Rooms.Label[r.Room], areaText = F(area, "0.0") + " m²";
                 // Height assumes characters about 0.62h wide plus a 0.4 margin, and allows 3.5
                 // heights vertically. Example: a 7-character name in a 0.8 m wide leaf gives
                 // 0.8/4.74≈0.169.
-                double h = Math.Min(0.2, Math.Min(q.W / (0.62 * Math.Max(name.Length, area_s.Length) + 0.4), q.H / 3.5));
+                double h = Math.Min(0.2, Math.Min(q.W / (0.62 * Math.Max(name.Length, areaText.Length) + 0.4), q.H / 3.5));
                 if (h < 0.07) continue;                   // too small to label legibly
                 // The area goes on a second line only when four text heights fit and the room is
                 // indoors.
-                string txt = q.H >= 4 * h && !Rooms.IsOutdoor(r.Room) ? name + "\n" + area_s : name;
+                string txt = q.H >= 4 * h && !Rooms.IsOutdoor(r.Room) ? name + "\n" + areaText : name;
                 Text(o, q.Cx, q.Cy, h, txt, Layers.Text, Palette.Ink, true, Palette.RoomFill(r.Room));
             }
 
@@ -556,8 +556,7 @@ namespace WelmeDor.Core
         static void Door(List<Prim> o, Shared s, double p0, double w, bool hingeLow, int dir, List<double[]> cuts, double ht = 0.08)
         {
             double end = hingeLow ? p0 : p0 + w;          // hinge end
-            // dw here is the coordinate of the free end, not a width.
-            double dw = hingeLow ? p0 + w : p0;           // free end lands here when closed
+            double freeEnd = hingeLow ? p0 + w : p0;      // free end lands here when closed
             cuts.Add(Gap(s, p0, w, ht));
             if (s.Vertical)
             {
@@ -569,7 +568,7 @@ namespace WelmeDor.Core
                 // free end lands when closed. Norm keeps the sweep at ±90°. Example: dir=−1 with
                 // the hinge at the high end gives a0=π and a1=−π/2, a raw sweep of −3π/2, which
                 // becomes +π/2, so the arc runs from π to 3π/2.
-                double a1 = dw > end ? Math.PI / 2 : -Math.PI / 2;
+                double a1 = freeEnd > end ? Math.PI / 2 : -Math.PI / 2;
                 Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, Layers.Opening);
             }
             else
@@ -578,7 +577,7 @@ namespace WelmeDor.Core
                 V2 hinge = new V2(end, y);
                 Line(o, new List<V2> { hinge, new V2(end, y + dir * w) }, false, Palette.Line, Layers.Opening);
                 double a0 = dir > 0 ? Math.PI / 2 : -Math.PI / 2;
-                double a1 = dw > end ? 0 : Math.PI;
+                double a1 = freeEnd > end ? 0 : Math.PI;
                 Line(o, Arc(hinge, w, a0, a0 + Norm(a1 - a0)), false, Palette.Line, Layers.Opening);
             }
         }
@@ -714,15 +713,15 @@ namespace WelmeDor.Core
                 case "BED":
                 case "BED2":
                 case "LIVING_BED":
-                    // Bed width starts at gap and drops by 0.2 while above 0.95. A BED whose
+                    // Bed width starts at widest and drops by 0.2 while above 0.95. A BED whose
                     // shorter side is 2.9 m or more tries 1.8, 1.6, 1.4, 1.2 and 1.0.
-                    double gap = room == "BED" ? (Math.Min(q.W, q.H) >= 2.9 ? 1.8 : 1.6)
+                    double widest = room == "BED" ? (Math.Min(q.W, q.H) >= 2.9 ? 1.8 : 1.6)
                                : room == "BED2" ? 1.2 : 1.4;
                     foreach (int side in AllWalls(q, doors, true))
                     {
                         // The room needs 2.45 m across: the 2.0 m bed plus 0.45 m.
                         if (Across(q, side) < 2.45) continue;
-                        for (double w = gap; w > 0.95; w -= 0.2)
+                        for (double w = widest; w > 0.95; w -= 0.2)
                         {
                             if (Along(q, side) < w + 0.1) continue;
                             double? sh = Slide(q, side, w, 2.0, keep);
@@ -780,8 +779,8 @@ namespace WelmeDor.Core
                             // counter's mark.
                             var sink = Against(q, side, 0.5, Math.Min(0.45, depth - 0.12), sh.Value - w / 2 + 0.45);
                             Piece(o, Offset(sink, side, 0.08));
-                            var hood = Mid(Against(q, side, 0.5, 0.6, sh.Value + w / 2 - 0.4));
-                            Line(o, Ellipse(hood.X, hood.Y, 0.10, 0.10, 14), true, Palette.FurnLine, Layers.Furniture);
+                            var hob = Mid(Against(q, side, 0.5, 0.6, sh.Value + w / 2 - 0.4));
+                            Line(o, Ellipse(hob.X, hob.Y, 0.10, 0.10, 14), true, Palette.FurnLine, Layers.Furniture);
                             return true;
                         }
                     }
@@ -865,14 +864,14 @@ namespace WelmeDor.Core
                     if (q.W < 1.6 || q.H < 1.6) return true;
                     // The table's long side follows the room's long side. Two 0.4 x 0.4 chairs sit
                     // 0.05 off each long edge.
-                    bool six = q.W >= q.H;
-                    double tw = six ? 1.2 : 0.8, th = six ? 0.8 : 1.2;
+                    bool wide = q.W >= q.H;
+                    double tw = wide ? 1.2 : 0.8, th = wide ? 0.8 : 1.2;
                     var pieces = new List<List<V2>> { Box(q.Cx - tw / 2, q.Cy - th / 2, q.Cx + tw / 2, q.Cy + th / 2) };
                     for (int sgn = -1; sgn <= 1; sgn += 2)
                     {
-                        if (six) pieces.Add(Box(q.Cx - 0.6 + 0.1, q.Cy + sgn * (th / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cx - 0.1, q.Cy + sgn * (th / 2 + 0.05) + (sgn > 0 ? 0.4 : 0)));
+                        if (wide) pieces.Add(Box(q.Cx - 0.6 + 0.1, q.Cy + sgn * (th / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cx - 0.1, q.Cy + sgn * (th / 2 + 0.05) + (sgn > 0 ? 0.4 : 0)));
                         else pieces.Add(Box(q.Cx + sgn * (tw / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cy - 0.5, q.Cx + sgn * (tw / 2 + 0.05) + (sgn > 0 ? 0.4 : 0), q.Cy - 0.1));
-                        if (six) pieces.Add(Box(q.Cx + 0.1, q.Cy + sgn * (th / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cx + 0.6 - 0.1, q.Cy + sgn * (th / 2 + 0.05) + (sgn > 0 ? 0.4 : 0)));
+                        if (wide) pieces.Add(Box(q.Cx + 0.1, q.Cy + sgn * (th / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cx + 0.6 - 0.1, q.Cy + sgn * (th / 2 + 0.05) + (sgn > 0 ? 0.4 : 0)));
                         else pieces.Add(Box(q.Cx + sgn * (tw / 2 + 0.05) - (sgn < 0 ? 0.4 : 0), q.Cy + 0.1, q.Cx + sgn * (tw / 2 + 0.05) + (sgn > 0 ? 0.4 : 0), q.Cy + 0.5));
                     }
                     // Either all pieces are placed or none; the room counts as furnished either
@@ -955,11 +954,11 @@ namespace WelmeDor.Core
                 Piece(o, Against(q, side, pw, 0.35, sh + m));
             }
             double sideSpace = Along(q, side) / 2;
-            foreach (int sumgn in new[] { -1, 1 })
+            foreach (int sgn in new[] { -1, 1 })
             {
                 // Bedside pieces sit 0.055 m from the bed edge, and one is dropped if it would
                 // pass the wall end.
-                double shift = sh + sumgn * (bw / 2 + 0.28);
+                double shift = sh + sgn * (bw / 2 + 0.28);
                 if (Math.Abs(shift) + 0.225 > sideSpace + 1e-9) continue;
                 Put(o, Against(q, side, 0.45, 0.45, shift), keep);
             }
