@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using WelmeDor.Core;
-using AcadFail = Autodesk.AutoCAD.Runtime.Exception;
+using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace WelmeDor.Acad
 {
@@ -164,7 +164,7 @@ namespace WelmeDor.Acad
                 }
                 h.EvaluateHatch(true);
             }
-            catch (AcadFail)
+            catch (AcadException)
             {
                 h.Erase();
                 return false;

@@ -8,8 +8,8 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using WelmeDor.Core;
-using AcaApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AcadFail = Autodesk.AutoCAD.Runtime.Exception;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace WelmeDor.Acad
 {
@@ -35,13 +35,13 @@ namespace WelmeDor.Acad
         // count, and errors turned into one readable line.
         static void Run(Action<Document> body)
         {
-            var doc = AcaApp.DocumentManager.MdiActiveDocument;
+            var doc = AcadApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             // The count is reset for each command, so a report mentions only fills that failed
             // during this run.
             AcadWriter.FailedFills = 0;
             try { body(doc); }
-            catch (AcadFail e)
+            catch (AcadException e)
             {
                 // The transaction is disposed without Commit on the way out, so its changes are
                 // rolled back. A locked layer also gets a hint naming the layers involved.
@@ -254,7 +254,7 @@ namespace WelmeDor.Acad
             if (!gd.Contains(name)) return;
             ObjectId gid;
             try { gid = gd.GetAt(name); }
-            catch (AcadFail) { return; }
+            catch (AcadException) { return; }
             if (gid.IsNull || gid.IsErased) return;
             var g = tr.GetObject(gid, OpenMode.ForWrite, false, true) as Group;
             if (g == null) return;
@@ -374,7 +374,7 @@ namespace WelmeDor.Acad
                             ObjectId owner = db.GetObjectId(false, new Handle(h), 0);
                             if (!owner.IsNull && !owner.IsErased && seen.Add(owner)) list.Add(owner);
                         }
-                        catch (AcadFail) { }
+                        catch (AcadException) { }
                     }
                 }
             }
